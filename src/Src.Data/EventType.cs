@@ -1,0 +1,9 @@
+namespace Telerik.Analytics.Data
+{
+    internal enum EventType
+    {
+        Event = 0,
+        Timing,
+        Value
+    }
+}

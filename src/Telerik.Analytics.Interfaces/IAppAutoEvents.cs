@@ -1,0 +1,10 @@
+namespace Telerik.Analytics.Interfaces
+{
+    internal interface IAppAutoEvents
+    {
+        void Start(MonitorSettings settings);
+        void Stop();
+    }
+
+
+}

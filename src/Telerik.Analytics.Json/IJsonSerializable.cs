@@ -1,0 +1,7 @@
+namespace Telerik.Analytics.Json
+{
+    internal interface IJsonSerializable
+    {
+        void JsonSerialize(JsonSerializer json);
+    }
+}

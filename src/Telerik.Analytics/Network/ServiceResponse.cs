@@ -1,0 +1,9 @@
+namespace Telerik.Analytics.Network
+{
+    internal enum ServiceResponseState
+    {
+        NotStarted,
+        Started,
+        Completed
+    }
+}
