@@ -109,6 +109,6 @@ namespace Telerik.Analytics.Helpers
 
         readonly ReflectionEvent _threadException = new ReflectionEvent(ReflectionEvent.AssemblyId.SystemWindowsForms, "Application", "ThreadException");
 
-        readonly ReflectionEvent _applicationExit = new ReflectionEvent(ReflectionEvent.AssemblyId.SystemWindowsForms, "Application", "Exit");
+        readonly ReflectionEvent _applicationExit = new ReflectionEvent(ReflectionEvent.AssemblyId.SystemWindowsForms, "Application", "ApplicationExit");
     }
 }

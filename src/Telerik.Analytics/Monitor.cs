@@ -35,10 +35,12 @@ namespace Telerik.Analytics
 			get { return Private.IsStarted; }
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public IMonitor Start(string appId)
 		{
+			Assembly callingAssembly = Assembly.GetCallingAssembly();
 			string entryAssemblyVer = CodeUtil.SafeExpr(
-				() => AssemblyUtil.GetAssemblyVersion(Assembly.GetCallingAssembly()),
+				() => AssemblyUtil.GetAssemblyVersion(callingAssembly),
 				AssemblyUtil.EmptyVersion );
 			return Private.Start(appId, entryAssemblyVer);
 		}

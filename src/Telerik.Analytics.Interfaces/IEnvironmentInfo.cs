@@ -1,0 +1,8 @@
+using Telerik.Analytics.Json;
+
+namespace Telerik.Analytics.Interfaces
+{
+    internal interface IEnvironmentInfo : IJsonSerializable
+    {
+    }
+}

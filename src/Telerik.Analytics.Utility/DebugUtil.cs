@@ -1,0 +1,6 @@
+namespace Telerik.Analytics.Utility
+{
+    internal static class DebugUtil
+    {
+    }
+}
