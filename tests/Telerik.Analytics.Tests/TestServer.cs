@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Telerik.Analytics;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Telerik.Analytics.Tests
+{
+    // What the monitor posted to the test's own listener on 127.0.0.1
+    internal class Received
+    {
+        public string Path;
+        public WebHeaderCollection Headers;
+        public byte[] Body;
+        public JObject Json;
+    }
+
+    // An HttpListener on 127.0.0.1 that records each request and answers with Status (and RetryAfter)
+    internal sealed class TestServer : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly List<Received> _received = new List<Received>();
+        private readonly SemaphoreSlim _arrived = new SemaphoreSlim(0);
+
+        public int Status = 202;
+        public string RetryAfter;
+
+        public TestServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Uri = new Uri("http://127.0.0.1:" + port + "/");
+            _listener.Prefixes.Add(Uri.ToString());
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public Uri Uri { get; private set; }
+
+        public Received[] Received
+        {
+            get { lock (_received) { return _received.ToArray(); } }
+        }
+
+        public Received[] Packets
+        {
+            get { return Received.Where(r => r.Json != null).ToArray(); }
+        }
+
+        // Waits until a packet matches
+        public JObject WaitFor(Func<JObject, bool> match)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            while (true)
+            {
+                var found = Packets.FirstOrDefault(r => match(r.Json));
+                if (found != null)
+                {
+                    return found.Json;
+                }
+                if (!_arrived.Wait(deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
+                {
+                    throw new TimeoutException("no matching packet among " + Packets.Length);
+                }
+            }
+        }
+
+        // Every event of every packet, in order
+        public JObject[] Events
+        {
+            get { return Packets.SelectMany(r => r.Json["events"].Cast<JObject>()).ToArray(); }
+        }
+
+        public void Dispose()
+        {
+            _listener.Close();
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                var body = new MemoryStream();
+                context.Request.InputStream.CopyTo(body);
+                var received = new Received
+                {
+                    Path = context.Request.Url.AbsolutePath,
+                    Headers = new WebHeaderCollection { context.Request.Headers },
+                    Body = body.ToArray()
+                };
+                if (Status == 202)
+                {
+                    received.Json = JObject.Parse(new StreamReader(Decode(received)).ReadToEnd());
+                }
+                context.Response.StatusCode = Status;
+                if (RetryAfter != null)
+                {
+                    context.Response.Headers["Retry-After"] = RetryAfter;
+                }
+                context.Response.Headers["Warning"] = "test answer " + Status;
+                context.Response.Close();
+                lock (_received)
+                {
+                    _received.Add(received);
+                }
+                _arrived.Release();
+            }
+        }
+
+        private static Stream Decode(Received received)
+        {
+            Stream stream = new MemoryStream(received.Body);
+            return received.Headers["Content-Encoding"] == "gzip"
+                ? new GZipStream(stream, CompressionMode.Decompress)
+                : stream;
+        }
+    }
+
+    internal class TestLogger : ILogger
+    {
+        public readonly List<string> Lines = new List<string>();
+
+        public void LogInfo(string message)
+        {
+            lock (Lines) Lines.Add("info: " + message);
+        }
+
+        public void LogError(string message)
+        {
+            lock (Lines) Lines.Add("error: " + message);
+        }
+
+        public string All
+        {
+            get { lock (Lines) return string.Join("\n", Lines); }
+        }
+    }
+
+    internal static class Setup
+    {
+        public const string Secret = "test-secret";
+
+        // A new app id for each test keeps its storage apart (the storage folder is the app id's first 12 chars)
+        public static string NewAppId()
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        public static MonitorSettings Settings(TestServer server, TestLogger logger, string appId = null)
+        {
+            return new MonitorSettings(appId ?? NewAppId())
+            {
+                ServerEndpoint = server.Uri,
+                ProductSecret = Secret,
+                ProductVersion = "1.0.0.0",
+                Logger = logger
+            };
+        }
+    }
+}
