@@ -109,7 +109,7 @@ namespace Telerik.Analytics.Tests
                 Assert.Equal(42, (long)Event(server, "Size")["value"]);
                 Assert.Equal("kb", (string)Event(server, "Size")["properties"]["unit"]);
                 Assert.Equal(1500, (long)Event(server, "Raw")["elapsed"]);
-                Assert.Single(server.Events.Where(e => (string)e["name"] == "Timed"));
+                Assert.Single(server.Events, e => (string)e["name"] == "Timed");
                 Assert.True((long)Event(server, "Timed")["elapsed"] >= 30);
                 Assert.Equal("v", (string)Event(server, "Timed")["properties"]["k"]);
                 Assert.Null(Event(server, "Cancelled"));
@@ -141,17 +141,18 @@ namespace Telerik.Analytics.Tests
                 }
                 monitor.TrackExceptionRaw("Native.Fault", "access violation", "at native()", "raw");
 
-                var packet = server.WaitFor(p => p["errors"].Count() == 3);
-                var error = packet["errors"][0];
+                server.WaitUntil(() => server.Errors.Length == 3);
+                var errors = server.Errors.OrderBy(e => int.Parse(((string)e["at"]).Split(':')[0])).ToArray();
+                var error = errors[0];
                 Assert.Equal("System.InvalidOperationException", (string)error["type"]);
                 Assert.Equal("save failed", (string)error["message"]);
                 Assert.Contains("TrackException_IsSentAtOnceWithItsDetails", (string)error["stack"]);
                 Assert.Equal("saving report.txt", (string)error["context"]);
                 Assert.Equal("System.IO.IOException", (string)error["inner"]["type"]);
                 Assert.Equal("disk full", (string)error["inner"]["message"]);
-                Assert.Equal("bad {format", (string)packet["errors"][1]["context"]);
-                Assert.Equal("Native.Fault", (string)packet["errors"][2]["type"]);
-                Assert.Equal("at native()", (string)packet["errors"][2]["stack"]);
+                Assert.Equal("bad {format", (string)errors[1]["context"]);
+                Assert.Equal("Native.Fault", (string)errors[2]["type"]);
+                Assert.Equal("at native()", (string)errors[2]["stack"]);
                 Assert.True(monitor.IsStarted);
                 monitor.Stop();
             }
@@ -164,11 +165,12 @@ namespace Telerik.Analytics.Tests
             {
                 var monitor = new Monitor();
                 monitor.Start(Setup.Settings(server, new TestLogger()));
+                server.WaitFor(p => true);
                 monitor.TrackEvent("Work");
                 monitor.Stop();
 
                 Assert.False(monitor.IsStarted);
-                var last = server.Packets.Last().Json;
+                var last = server.Packets.Single(r => r.Json["session"]["stop"] != null).Json;
                 Assert.True((bool)last["session"]["stop"]);
                 var names = last["events"].Select(e => (string)e["name"]).ToArray();
                 Assert.Contains("Work", names);

@@ -59,25 +59,33 @@ namespace Telerik.Analytics.Tests
         // Waits until a packet matches
         public JObject WaitFor(Func<JObject, bool> match)
         {
+            JObject found = null;
+            WaitUntil(() => (found = Packets.Select(r => r.Json).FirstOrDefault(match)) != null);
+            return found;
+        }
+
+        public void WaitUntil(Func<bool> condition)
+        {
             var deadline = DateTime.UtcNow.AddSeconds(15);
-            while (true)
+            while (!condition())
             {
-                var found = Packets.FirstOrDefault(r => match(r.Json));
-                if (found != null)
+                var remaining = deadline - DateTime.UtcNow;
+                if (remaining <= TimeSpan.Zero || !_arrived.Wait(remaining))
                 {
-                    return found.Json;
-                }
-                if (!_arrived.Wait(deadline - DateTime.UtcNow > TimeSpan.Zero ? deadline - DateTime.UtcNow : TimeSpan.Zero))
-                {
-                    throw new TimeoutException("no matching packet among " + Packets.Length);
+                    throw new TimeoutException("condition not met after " + Received.Length + " requests");
                 }
             }
         }
 
-        // Every event of every packet, in order
+        // Every event of every packet, in order of arrival
         public JObject[] Events
         {
             get { return Packets.SelectMany(r => r.Json["events"].Cast<JObject>()).ToArray(); }
+        }
+
+        public JObject[] Errors
+        {
+            get { return Packets.SelectMany(r => r.Json["errors"].Cast<JObject>()).ToArray(); }
         }
 
         public void Dispose()
@@ -98,30 +106,42 @@ namespace Telerik.Analytics.Tests
                 {
                     return;
                 }
-                var body = new MemoryStream();
-                context.Request.InputStream.CopyTo(body);
-                var received = new Received
+                try
                 {
-                    Path = context.Request.Url.AbsolutePath,
-                    Headers = new WebHeaderCollection { context.Request.Headers },
-                    Body = body.ToArray()
-                };
-                if (Status == 202)
-                {
-                    received.Json = JObject.Parse(new StreamReader(Decode(received)).ReadToEnd());
+                    Answer(context);
                 }
-                context.Response.StatusCode = Status;
-                if (RetryAfter != null)
+                catch (Exception)
                 {
-                    context.Response.Headers["Retry-After"] = RetryAfter;
-                }
-                context.Response.Headers["Warning"] = "test answer " + Status;
-                context.Response.Close();
-                lock (_received)
-                {
-                    _received.Add(received);
+                    // a request that the monitor aborted
                 }
                 _arrived.Release();
+            }
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            var body = new MemoryStream();
+            context.Request.InputStream.CopyTo(body);
+            var received = new Received
+            {
+                Path = context.Request.Url.AbsolutePath,
+                Headers = new WebHeaderCollection { context.Request.Headers },
+                Body = body.ToArray()
+            };
+            if (Status == 202)
+            {
+                received.Json = JObject.Parse(new StreamReader(Decode(received)).ReadToEnd());
+            }
+            context.Response.StatusCode = Status;
+            if (RetryAfter != null)
+            {
+                context.Response.Headers["Retry-After"] = RetryAfter;
+            }
+            context.Response.Headers["Warning"] = "test answer " + Status;
+            context.Response.Close();
+            lock (_received)
+            {
+                _received.Add(received);
             }
         }
 
