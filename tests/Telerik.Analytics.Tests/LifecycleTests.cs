@@ -10,6 +10,34 @@ namespace Telerik.Analytics.Tests
     // The handlers that AppAutoEvents registers, and suspension of the session
     public class LifecycleTests
     {
+        // The monitor's handler among those of an event (Mono keeps an event's handlers in a field of its name)
+        private static Delegate RegisteredHandler(Type type, object instance, string eventName)
+        {
+            var flags = BindingFlags.NonPublic | (instance == null ? BindingFlags.Static : BindingFlags.Instance);
+            var handlers = (Delegate)type.GetField(eventName, flags).GetValue(instance);
+            return handlers.GetInvocationList().Single(d => d.Target is AppAutoEvents);
+        }
+
+        [Fact]
+        public void WinFormsApplicationExit_StopsTheSession()
+        {
+            using (var server = new TestServer())
+            {
+                var settings = Setup.Settings(server, new TestLogger());
+                var monitor = new Monitor();
+                monitor.Start(settings);
+
+                // Application.Exit() needs a display: call the handler that the monitor joined to the event
+                RegisteredHandler(typeof(System.Windows.Forms.Application), null, "ApplicationExit").DynamicInvoke(null, EventArgs.Empty);
+                Assert.False(monitor.IsStarted);
+
+                var next = new Monitor();
+                next.Start(Setup.Settings(server, new TestLogger(), settings.AppId));
+                server.WaitUntil(() => server.Events.Any(e => (string)e["name"] == "$Stop.ApplicationExit"));
+                next.Stop();
+            }
+        }
+
         [Fact]
         public void UnhandledException_IsTrackedAndStopsTheSession()
         {
@@ -20,11 +48,8 @@ namespace Telerik.Analytics.Tests
                 monitor.Start(settings);
 
                 // a real crash can't be had in-process: call the handler that the monitor registered
-                var registered = (UnhandledExceptionEventHandler)typeof(AppDomain)
-                    .GetField("UnhandledException", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .GetValue(AppDomain.CurrentDomain);
-                var handler = registered.GetInvocationList().Single(d => d.Target is AppAutoEvents);
-                handler.DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new InvalidOperationException("crash"), true));
+                RegisteredHandler(typeof(AppDomain), AppDomain.CurrentDomain, "UnhandledException")
+                    .DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new InvalidOperationException("crash"), true));
                 Assert.False(monitor.IsStarted);
 
                 // the last packet is kept and sent at the next start
