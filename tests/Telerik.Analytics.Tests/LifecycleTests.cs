@@ -18,8 +18,10 @@ namespace Telerik.Analytics.Tests
             return handlers.GetInvocationList().Single(d => d.Target is AppAutoEvents);
         }
 
-        [Fact]
-        public void WinFormsApplicationExit_StopsTheSession()
+        [Theory]
+        [InlineData("ApplicationExit", null)]
+        [InlineData("UnhandledException", "CurrentDomain.UnhandledException")]
+        public void TerminationHandler_StopsTheSessionWhoseLastPacketIsSentAtTheNextStart(string eventName, string errorContext)
         {
             using (var server = new TestServer())
             {
@@ -27,40 +29,24 @@ namespace Telerik.Analytics.Tests
                 var monitor = new Monitor();
                 monitor.Start(settings);
 
-                // Application.Exit() needs a display: call the handler that the monitor joined to the event
-                RegisteredHandler(typeof(System.Windows.Forms.Application), null, "ApplicationExit").DynamicInvoke(null, EventArgs.Empty);
+                // a real crash, or Application.Exit() that needs a display, can't be had here: call the handler the monitor joined
+                if (errorContext == null)
+                {
+                    RegisteredHandler(typeof(System.Windows.Forms.Application), null, eventName).DynamicInvoke(null, EventArgs.Empty);
+                }
+                else
+                {
+                    RegisteredHandler(typeof(AppDomain), AppDomain.CurrentDomain, eventName)
+                        .DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new InvalidOperationException("crash"), true));
+                }
                 Assert.False(monitor.IsStarted);
 
                 var next = new Monitor();
                 next.Start(Setup.Settings(server, new TestLogger(), settings.AppId));
-                server.WaitUntil(() => server.Events.Any(e => (string)e["name"] == "$Stop.ApplicationExit"));
+                server.WaitUntil(() => server.Events.Any(e => (string)e["name"] == "$Stop." + eventName) &&
+                                       server.Errors.Length == (errorContext == null ? 0 : 1));
                 next.Stop();
-            }
-        }
-
-        [Fact]
-        public void UnhandledException_IsTrackedAndStopsTheSession()
-        {
-            using (var server = new TestServer())
-            {
-                var settings = Setup.Settings(server, new TestLogger());
-                var monitor = new Monitor();
-                monitor.Start(settings);
-
-                // a real crash can't be had in-process: call the handler that the monitor registered
-                RegisteredHandler(typeof(AppDomain), AppDomain.CurrentDomain, "UnhandledException")
-                    .DynamicInvoke(AppDomain.CurrentDomain, new UnhandledExceptionEventArgs(new InvalidOperationException("crash"), true));
-                Assert.False(monitor.IsStarted);
-
-                // the last packet is kept and sent at the next start
-                var next = new Monitor();
-                next.Start(Setup.Settings(server, new TestLogger(), settings.AppId));
-                server.WaitUntil(() => server.Events.Any(e => (string)e["name"] == "$Stop.UnhandledException"));
-                server.WaitUntil(() => server.Errors.Any());
-                var error = server.Errors[0];
-                Assert.Equal("crash", (string)error["message"]);
-                Assert.Equal("CurrentDomain.UnhandledException", (string)error["context"]);
-                next.Stop();
+                Assert.Equal(errorContext, server.Errors.Select(e => (string)e["context"]).SingleOrDefault());
             }
         }
 

@@ -85,8 +85,7 @@ namespace Telerik.Analytics.Tests
         {
             using (var server = new TestServer())
             {
-                var monitor = new Monitor();
-                monitor.Start(Setup.Settings(server, new TestLogger()));
+                var monitor = Setup.Start(server, Setup.Settings(server, new TestLogger()));
                 monitor.TrackEvent("Plain");
                 monitor.TrackEvent("Plain");
                 monitor.TrackEvent("WithProps", new Properties("color", "red").Add("empty", null));
@@ -163,9 +162,7 @@ namespace Telerik.Analytics.Tests
         {
             using (var server = new TestServer())
             {
-                var monitor = new Monitor();
-                monitor.Start(Setup.Settings(server, new TestLogger()));
-                server.WaitFor(p => true);
+                var monitor = Setup.Start(server, Setup.Settings(server, new TestLogger()));
                 monitor.TrackEvent("Work");
                 monitor.Stop();
 
@@ -184,9 +181,7 @@ namespace Telerik.Analytics.Tests
         {
             using (var server = new TestServer())
             {
-                var monitor = new Monitor();
-                monitor.Start(Setup.Settings(server, new TestLogger()));
-                server.WaitFor(p => true);
+                var monitor = Setup.Start(server, Setup.Settings(server, new TestLogger()));
                 monitor.Disable();
                 var count = server.Received.Length;
 
@@ -209,14 +204,11 @@ namespace Telerik.Analytics.Tests
             using (var server = new TestServer())
             {
                 var appId = Setup.NewAppId();
-                var first = new Monitor();
-                first.Start(Setup.Settings(server, new TestLogger(), appId));
+                var first = Setup.Start(server, Setup.Settings(server, new TestLogger(), appId));
                 first.Stop();
-                var second = new Monitor();
-                second.Start(Setup.Settings(server, new TestLogger(), appId));
+                var second = Setup.Start(server, Setup.Settings(server, new TestLogger(), appId));
                 second.Stop();
-                var other = new Monitor();
-                other.Start(Setup.Settings(server, new TestLogger()));
+                var other = Setup.Start(server, Setup.Settings(server, new TestLogger()));
                 other.Stop();
 
                 Assert.Equal(first.DeviceId, second.DeviceId);
@@ -234,9 +226,7 @@ namespace Telerik.Analytics.Tests
             {
                 var settings = Setup.Settings(server, new TestLogger());
                 settings.UseHttpCompression = true;
-                var monitor = new Monitor();
-                monitor.Start(settings);
-                monitor.Stop();
+                Setup.Start(server, settings).Stop();
 
                 var request = server.Received.First();
                 Assert.Equal("/api/v1/monitordata/" + settings.AppId, request.Path);

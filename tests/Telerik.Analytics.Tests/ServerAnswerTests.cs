@@ -24,11 +24,8 @@ namespace Telerik.Analytics.Tests
             {
                 var logger = new TestLogger();
                 var settings = Setup.Settings(server, logger);
-                var monitor = new Monitor();
-                monitor.Start(settings);
-                monitor.Stop();
+                Setup.Start(server, settings).Stop();
 
-                Assert.NotEmpty(server.Received);
                 Assert.Empty(StoredPackets(settings.AppId));
                 Assert.Contains(logged, logger.All);
             }
@@ -41,9 +38,7 @@ namespace Telerik.Analytics.Tests
             {
                 var logger = new TestLogger();
                 var settings = Setup.Settings(server, logger);
-                var monitor = new Monitor();
-                monitor.Start(settings);
-                monitor.Stop();
+                Setup.Start(server, settings).Stop();
                 var count = server.Received.Length;
                 Assert.Contains("rejected by server: test answer 403", logger.All);
 
@@ -65,8 +60,7 @@ namespace Telerik.Analytics.Tests
             {
                 var logger = new TestLogger();
                 var settings = Setup.Settings(server, logger);
-                var earlier = new Monitor();
-                earlier.Start(settings);
+                var earlier = Setup.Start(server, settings);
                 earlier.TrackEvent("Earlier");
                 earlier.Stop();
                 Assert.Contains("could not be sent: 500", logger.All);

@@ -130,9 +130,16 @@ namespace Telerik.Analytics.Tests
             };
             if (Status == 202)
             {
-                received.Json = JObject.Parse(new StreamReader(Decode(received)).ReadToEnd());
+                try
+                {
+                    received.Json = JObject.Parse(new StreamReader(Decode(received)).ReadToEnd());
+                }
+                catch (Newtonsoft.Json.JsonException)
+                {
+                    // answered as the server answers what is not JSON
+                }
             }
-            context.Response.StatusCode = Status;
+            context.Response.StatusCode = Status == 202 && received.Json == null ? 400 : Status;
             if (RetryAfter != null)
             {
                 context.Response.Headers["Retry-After"] = RetryAfter;
@@ -182,6 +189,16 @@ namespace Telerik.Analytics.Tests
         public static string NewAppId()
         {
             return Guid.NewGuid().ToString("N").Substring(0, 12);
+        }
+
+        // A started monitor whose first packet has been answered: the loop that sends it is idle when the test goes on
+        public static Monitor Start(TestServer server, MonitorSettings settings)
+        {
+            var before = server.Received.Length;
+            var monitor = new Monitor();
+            monitor.Start(settings);
+            server.WaitUntil(() => server.Received.Length > before);
+            return monitor;
         }
 
         public static MonitorSettings Settings(TestServer server, TestLogger logger, string appId = null)
