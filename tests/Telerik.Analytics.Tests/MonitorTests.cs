@@ -25,9 +25,11 @@ namespace Telerik.Analytics.Tests
         {
             using (var server = new TestServer())
             {
-                var logger = new TestLogger();
+                var settings = Setup.Settings(server, new TestLogger());
+                settings.SessionProperties = new Properties("plan", "pro");
+                settings.Location = new Geolocation(1.5, -2.25);
                 var monitor = new Monitor();
-                monitor.Start(Setup.Settings(server, logger));
+                monitor.Start(settings);
 
                 var first = server.WaitFor(p => (int)p["session"]["part"] == 0);
                 Assert.True(monitor.IsStarted);
@@ -36,6 +38,8 @@ namespace Telerik.Analytics.Tests
                 Assert.Equal(monitor.DeviceId, (string)first["session"]["common"]["deviceid"]);
                 Assert.Equal(1, (int)first["session"]["common"]["startnumber"]);
                 Assert.True((int)first["session"]["common"]["environment"]["hw"]["cpus"] > 0);
+                Assert.Equal("pro", (string)first["session"]["common"]["properties"]["plan"]);
+                Assert.Equal(-2.25, (double)first["session"]["location"]["longitude"]);
                 monitor.Stop();
             }
         }
