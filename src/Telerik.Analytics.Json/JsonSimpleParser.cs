@@ -1,3 +1,6 @@
+using System;
+using Telerik.Analytics.Utility;
+
 namespace Telerik.Analytics.Json
 {
     // Reads single values out of JSON text without building a document
@@ -39,7 +42,7 @@ namespace Telerik.Analytics.Json
                         {
                             stop++;
                         }
-                        return Utility.ParserUtil.ParseInt(_json.Substring(start, stop - start), defaultValue);
+                        return ParserUtil.ParseInt(_json.Substring(start, stop - start), defaultValue);
                     }
                     continue;
                 }
@@ -56,7 +59,7 @@ namespace Telerik.Analytics.Json
             {
                 pos += _json[pos] == '\\' ? 2 : 1;
             }
-            return System.Math.Min(pos, _json.Length);
+            return Math.Min(pos, _json.Length);
         }
 
         private int SkipWhitespace(int pos)
